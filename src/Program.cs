@@ -43,10 +43,7 @@ internal static class Program
         Log("Executable: " + Path.Combine(baseDir, "Updater.exe"));
 
         if (args.Length == 0)
-        {
-            PrintUsage();
-            return 0;
-        }
+            return RunDefault(baseDir, baseDir);
 
         string command = args[0].ToLowerInvariant();
 
