@@ -14,7 +14,7 @@ namespace eRechnung_Monitor.Updater;
 internal static class Program
 {
     private const string ServiceName = "eRechnungMonitor";
-    private const string UpdateJsonUrl = "https://update.example/eRechnungMonitor/eRechnungMonitor.json";
+    private static readonly string UpdateJsonUrl = Environment.GetEnvironmentVariable("UPDATE_JSON_URL") ?? "https://update.example/eRechnungMonitor/eRechnungMonitor.json";
     private const int ScErrorServiceExists = 1073;
     private static string _logFile = "";
 

@@ -26,6 +26,8 @@ public sealed class UpdaterRun : IDisposable
 
     public string ServiceDir => Path.Combine(StateDir, ServiceName);
 
+    public string UpdateJsonUrl { get; set; }
+
     public (int ExitCode, string Output) Updater(params string[] args)
     {
         var startInfo = Start("dotnet", "Updater.dll");
@@ -58,6 +60,8 @@ public sealed class UpdaterRun : IDisposable
             startInfo.ArgumentList.Add(arg);
         startInfo.Environment["PATH"] = StubsDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         startInfo.Environment["SC_STATE_DIR"] = StateDir;
+        if (UpdateJsonUrl != null)
+            startInfo.Environment["UPDATE_JSON_URL"] = UpdateJsonUrl;
         return startInfo;
     }
 
