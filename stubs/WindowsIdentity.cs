@@ -9,14 +9,7 @@ public enum WindowsBuiltInRole
 
 public class WindowsIdentity : IDisposable
 {
-    private WindowsIdentity(bool isRoot)
-    {
-        IsRoot = isRoot;
-    }
-
-    internal bool IsRoot { get; }
-
-    public static WindowsIdentity GetCurrent() => new(Environment.IsPrivilegedProcess);
+    public static WindowsIdentity GetCurrent() => new();
 
     public void Dispose()
     {
@@ -25,12 +18,9 @@ public class WindowsIdentity : IDisposable
 
 public class WindowsPrincipal
 {
-    private readonly WindowsIdentity _identity;
-
     public WindowsPrincipal(WindowsIdentity identity)
     {
-        _identity = identity;
     }
 
-    public bool IsInRole(WindowsBuiltInRole role) => role == WindowsBuiltInRole.Administrator && _identity.IsRoot;
+    public bool IsInRole(WindowsBuiltInRole role) => role == WindowsBuiltInRole.Administrator && Environment.IsPrivilegedProcess;
 }

@@ -28,13 +28,7 @@ public sealed class UpdaterRun : IDisposable
 
     public string UpdateJsonUrl { get; set; }
 
-    public (int ExitCode, string Output) Updater(params string[] args)
-    {
-        var startInfo = Start("dotnet", "Updater.dll");
-        foreach (var arg in args)
-            startInfo.ArgumentList.Add(arg);
-        return Run(startInfo);
-    }
+    public (int ExitCode, string Output) Updater(params string[] args) => Run(Start("dotnet", ["Updater.dll", .. args]));
 
     public (int ExitCode, string Output) Sc(params string[] args) => Run(Start(Path.Combine(StubsDir, "sc.exe"), args));
 
