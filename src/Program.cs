@@ -34,8 +34,12 @@ internal static class Program
             baseDir = baseDir.TrimEnd(Path.DirectorySeparatorChar);
         
         _logFile = Path.Combine(baseDir, "update.log");
-        if (File.Exists(_logFile))
-            File.Delete(_logFile);
+        try
+        {
+            if (File.Exists(_logFile))
+                File.Delete(_logFile);
+        }
+        catch { }
             
         Log("=========================================");
         Log("Starting eRechnungMonitor Updater v" + typeof(Program).Assembly.GetName().Version);
@@ -94,7 +98,15 @@ internal static class Program
             return 1;
         }
 
-        var updateInfo = JsonSerializer.Deserialize<UpdateJson>(jsonContent);
+        UpdateJson updateInfo;
+        try
+        {
+            updateInfo = JsonSerializer.Deserialize<UpdateJson>(jsonContent);
+        }
+        catch (JsonException)
+        {
+            updateInfo = null;
+        }
         if (updateInfo == null || string.IsNullOrEmpty(updateInfo.downloadUrl))
         {
             Log("Error: Invalid update information from server.");
@@ -112,6 +124,12 @@ internal static class Program
         if (string.IsNullOrEmpty(zipFileName))
         {
             Log("Error: Cannot determine ZIP filename from download URL.");
+            return 1;
+        }
+
+        if (urlUri.Scheme != Uri.UriSchemeHttps && !urlUri.IsLoopback)
+        {
+            Log("Error: Download URL must use https.");
             return 1;
         }
 
@@ -226,6 +244,8 @@ internal static class Program
         for (int i = 0; i < 15; i++)
         {
             var p = Process.GetProcessesByName("eRechnung-Monitor");
+            foreach (var process in p)
+                process.Dispose();
             if (p.Length == 0)
             {
                 Log("Service process terminated.");
@@ -273,6 +293,7 @@ internal static class Program
         catch (Exception ex)
         {
             Log("Error: File copy failed - " + ex.Message);
+            RunScCommand("start eRechnungMonitor");
             return 1;
         }
 
@@ -295,6 +316,7 @@ internal static class Program
             catch (Exception ex)
             {
                 Log("ServiceController start failed: " + ex.Message);
+                return 1;
             }
         }
 

@@ -36,6 +36,7 @@ public class ServiceCommandTests
     {
         using var run = new UpdaterRun();
         Assert.Equal(1, run.Updater("start").ExitCode);
+        Assert.Equal(1, UpdaterRun.Run(run.Start("setpriv", "--reuid=nobody", "--regid=nogroup", "--clear-groups", "dotnet", "Updater.dll", "start")).ExitCode);
 
         run.InstallService("STOPPED");
         Assert.Equal(0, run.Updater("start").ExitCode);

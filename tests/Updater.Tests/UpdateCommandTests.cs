@@ -35,6 +35,7 @@ public class UpdateCommandTests
             var baseUrl = $"http://127.0.0.1:{port}/eRechnungMonitor/";
             File.WriteAllText(Path.Combine(published, "eRechnungMonitor.json"), $"{{\"version\":\"2.0\",\"downloadUrl\":\"{baseUrl}eRechnungMonitor.zip\"}}");
             File.WriteAllText(Path.Combine(published, "noDownloadUrl.json"), "{\"version\":\"2.0\"}");
+            File.WriteAllText(Path.Combine(published, "plainHttp.json"), "{\"downloadUrl\":\"http://update.example/eRechnungMonitor.zip\"}");
 
             run.UpdateJsonUrl = baseUrl + "eRechnungMonitor.json";
             Assert.Equal(0, run.Updater("download").ExitCode);
@@ -50,6 +51,11 @@ public class UpdateCommandTests
 
             run.UpdateJsonUrl = baseUrl + "noDownloadUrl.json";
             Assert.Equal(1, run.Updater("download").ExitCode);
+
+            run.UpdateJsonUrl = baseUrl + "plainHttp.json";
+            var (exitCode, output) = run.Updater("download");
+            Assert.Equal(1, exitCode);
+            Assert.DoesNotContain("Downloading update package", output);
         }
         finally
         {
@@ -82,6 +88,11 @@ public class UpdateCommandTests
         Assert.Equal("page v2", File.ReadAllText(Path.Combine(run.Folder, "wwwroot", "index.html")));
         Assert.Equal("mine", File.ReadAllText(Path.Combine(run.Folder, "config.json")));
         Assert.False(File.Exists(Path.Combine(run.Folder, "eRechnungMonitor.zip")));
+        Assert.Equal("RUNNING", run.State());
+
+        File.WriteAllText(Path.Combine(update, "logs"), "file in the way");
+        Directory.CreateDirectory(Path.Combine(run.Folder, "logs"));
+        Assert.Equal(1, run.Updater("--apply").ExitCode);
         Assert.Equal("RUNNING", run.State());
     }
 

@@ -64,7 +64,7 @@ public sealed class UpdaterRun : IDisposable
         Directory.Delete(Folder, recursive: true);
     }
 
-    private static (int ExitCode, string Output) Run(ProcessStartInfo startInfo)
+    public static (int ExitCode, string Output) Run(ProcessStartInfo startInfo)
     {
         using var process = Process.Start(startInfo)!;
         var stderr = process.StandardError.ReadToEndAsync();
