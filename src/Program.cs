@@ -238,7 +238,7 @@ internal static class Program
 
         // 1. Stop Service
         Log("Stopping service via sc.exe...");
-        RunScCommand("stop eRechnungMonitor");
+        RunScCommand($"stop {ServiceName}");
 
         Log("Waiting for service process to terminate...");
         for (int i = 0; i < 15; i++)
@@ -293,7 +293,7 @@ internal static class Program
         catch (Exception ex)
         {
             Log("Error: File copy failed - " + ex.Message);
-            RunScCommand("start eRechnungMonitor");
+            RunScCommand($"start {ServiceName}");
             return 1;
         }
 
@@ -301,7 +301,7 @@ internal static class Program
 
         // 3. Start Service
         Log("Starting service via sc.exe...");
-        if (RunScCommand("start eRechnungMonitor") != 0)
+        if (RunScCommand($"start {ServiceName}") != 0)
         {
             Log("Service start command returned error. Attempting via ServiceController...");
             try
@@ -431,7 +431,7 @@ internal static class Program
         }
 
         Log("Removing Windows service...");
-        if (RunScCommand("delete eRechnungMonitor") != 0)
+        if (RunScCommand($"delete {ServiceName}") != 0)
         {
             Log("Warning: sc.exe delete returned non-zero. Service may already be removed.");
         }
