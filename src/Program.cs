@@ -243,10 +243,10 @@ internal static class Program
         Log("Waiting for service process to terminate...");
         for (int i = 0; i < 15; i++)
         {
-            var p = Process.GetProcessesByName("eRechnung-Monitor");
-            foreach (var process in p)
+            var processes = Process.GetProcessesByName("eRechnung-Monitor");
+            foreach (var process in processes)
                 process.Dispose();
-            if (p.Length == 0)
+            if (processes.Length == 0)
             {
                 Log("Service process terminated.");
                 break;
